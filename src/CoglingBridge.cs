@@ -5,7 +5,6 @@ using BepInEx.Bootstrap;
 using HarmonyLib;
 using UnityEngine;
 using F = System.Reflection.BindingFlags;
-using ItemDrop = global::ItemDrop;
 
 namespace CoglingReimagined;
 
