@@ -136,6 +136,7 @@ public class JobTests
         var ai = scene.Place<CoglingAI>("cogling", 0);
         ai.gameObject.AddComponent<ZNetView>();
         ai.gameObject.AddComponent<ZSyncTransform>();
+        ai.gameObject.AddComponent<Rigidbody>();
         var antenna = new Vector3(scene.X + 20, antennaHeight, 0);
         ai.Called(antenna);
         return (scene, ai, antenna);
@@ -154,6 +155,7 @@ public class JobTests
         var (_, ai, antenna) = Antenna();
         ai.Gathered(antenna);
         Assert.Equal(antenna, ai.transform.position);
+        Assert.Equal(antenna, ai.GetComponent<Rigidbody>().position);
         Assert.Equal(antenna, ai.GetComponent<ZNetView>().GetZDO().GetPosition());
     }
 

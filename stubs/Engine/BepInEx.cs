@@ -26,9 +26,10 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
-        public BepInDependency(string DependencyGUID) => this.DependencyGUID = DependencyGUID;
-
-        public string DependencyGUID { get; }
+        /// <summary>The stand-in loader loads plug-ins in the order the host asks, so it keeps nothing.</summary>
+        public BepInDependency(string DependencyGUID)
+        {
+        }
     }
 
     public class PluginInfo
