@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using BepInEx.Bootstrap;
-using HarmonyLib;
 using UnityEngine;
 using F = System.Reflection.BindingFlags;
 
@@ -103,9 +102,9 @@ internal sealed class CoglingBridge
     /// <summary>
     /// Claims are keyed by the station's Unity instance ID.
     /// </summary>
-    internal bool Claimed(Smelter station) => ((System.Collections.Generic.HashSet<int>)_claims.GetValue(null))
+    internal bool Claimed(Smelter station) => ((HashSet<int>)_claims.GetValue(null))
         .Contains(station.GetInstanceID());
-    internal bool InArea(object network, UnityEngine.Vector3 position) => (bool)_area.Invoke(null, new[] { network, position });
+    internal bool InArea(object network, Vector3 position) => (bool)_area.Invoke(null, new[] { network, position });
     internal List<Container> Stored(object network) => (List<Container>)_stored.Invoke(null, new[] { network });
     internal bool MayUse(Container chest) => (bool)_mayUse.Invoke(null, new object[] { chest });
     internal object JobFeed(object job) => _jobFeed.GetValue(job)!;
